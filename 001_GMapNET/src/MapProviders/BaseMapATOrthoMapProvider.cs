@@ -1,0 +1,65 @@
+using System;
+using GMap.NET.Internals;
+using GMap.NET.Projections;
+
+namespace GMap.NET.MapProviders
+{
+    public class BaseMapATOrthoMapProvider : GoogleMapProviderBase
+    {
+        public static readonly BaseMapATOrthoMapProvider Instance;
+        private System.Random random = new Random();
+
+        private readonly Guid id = new Guid("A2F4B392-0494-4EF3-BAD2-3B21EFEB604F");
+        public override Guid Id
+        {
+            get { return id; }
+        }
+
+        private readonly string name = "BaseMapOrtho.at";
+        public override string Name
+        {
+            get { return name; }
+        }
+
+        BaseMapATOrthoMapProvider()
+        {
+            MaxZoom = 19;
+            Copyright = "Datenquelle: basemap.at";
+        }
+
+        static readonly string Style = "normal";
+        static readonly string TileMatrixSet = "google3857";
+        static readonly string UrlFormat = "https://{0}/basemap/bmaporthofoto30cm/{1}/{2}/{3}/{4}/{5}.jpeg";
+
+        static readonly string[] Servers =
+        {
+            "maps.wien.gv.at",
+            "maps1.wien.gv.at",
+            "maps2.wien.gv.at",
+            "maps3.wien.gv.at",
+            "maps4.wien.gv.at"
+        };
+
+        public override PureImage GetTileImage(GPoint pos, int zoom)
+        {
+            string url = MakeTileImageUrl(pos, zoom, LanguageStr);
+            return GetTileImageUsingHttp(url);
+        }
+
+        string MakeTileImageUrl(GPoint pos, int zoom, string language)
+        {
+            return string.Format(UrlFormat, GetServerName(), Style, TileMatrixSet, zoom, pos.Y, pos.X);
+        }
+
+        private string GetServerName()
+        {
+            int p = random.Next(0, 5);
+            return Servers[p];
+        }
+
+        static BaseMapATOrthoMapProvider()
+        {
+            Instance = new BaseMapATOrthoMapProvider();
+        }
+    }
+}

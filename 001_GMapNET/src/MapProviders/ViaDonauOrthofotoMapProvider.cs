@@ -1,0 +1,182 @@
+using System;
+using GMap.NET.Internals;
+using GMap.NET.Projections;
+using System.Net;
+
+namespace GMap.NET.MapProviders
+{
+    public class ViaDonauOrthofotoMapProvider : ArcGISMapMercatorProviderBase
+    {
+        public static readonly ViaDonauOrthofotoMapProvider Instance;
+
+        private readonly Guid id = new Guid("0E3B3375-39C8-431D-8846-4364AC964325");
+        public override Guid Id
+        {
+            get { return id; }
+        }
+
+        private readonly string name = "Via_Donau_Orthofotos";
+        public override string Name
+        {
+            get { return name; }
+        }
+
+
+        // token
+        private int tokenExpiryMinutes = 60;
+        private string tokenUsername = "<username>";
+        private string tokenPassword = "<password>";
+        private string tokenGenerateURL = "http://webgis.viadonau.org/gis/tokens/generateToken";
+        private string mapServiceURL = "http://webgis.viadonau.org/gis/rest/services/WebGIS/WebGIS_Orthofotos/MapServer";
+        private string token = "";
+
+        ViaDonauOrthofotoMapProvider()
+        {
+            MinZoom = 0;
+            MaxZoom = 20;
+        }
+
+        static readonly string UrlFormat = "http://webgis.viadonau.org/gis/rest/services/WebGIS/WebGIS_Orthofotos/MapServer/tile/{0}/{1}/{2}?token={3}";
+
+        public override PureImage GetTileImage(GPoint pos, int zoom)
+        {
+            if (token == string.Empty)
+            {
+                SetNewToken();
+            }
+
+            string url = MakeTileImageUrl(pos, zoom);
+            string error = "";
+            PureImage img = GetTileImage(url, ref error);
+            if (error == string.Empty)
+            {
+                return img;
+            }
+            else if (error == "498" || error == "499")
+            {
+                error = "";
+                SetNewToken();
+                url = MakeTileImageUrl(pos, zoom);
+                return GetTileImage(url, ref error);
+            }
+            return null;
+        }
+
+        private PureImage GetTileImage(string url, ref string error)
+        {
+            PureImage ret = null;
+            var request = (HttpWebRequest)WebRequest.Create(url);
+            if (GMapProvider.WebProxy != null)
+                request.Proxy = GMapProvider.WebProxy;
+
+            request.UseDefaultCredentials = GMapProvider.UseDefaultCredentials;
+            request.UserAgent = GMapProvider.UserAgent;
+            request.ReadWriteTimeout = GMapProvider.TimeoutMs * 6;
+            request.Accept = "*/*";
+            request.Referer = RefererUrl;
+            request.Timeout = GMapProvider.TimeoutMs;
+
+            try
+            {
+                using (var response = request.GetResponse())
+                {
+                    if (response.ContentType.Contains("image"))
+                    {
+                        using (var responseStream = response.GetResponseStream())
+                        {
+                            var data = Stuff.CopyStream(responseStream, false);
+                            if (data.Length > 0)
+                            {
+                                ret = TileImageProxy.FromStream(data);
+                                if (ret != null)
+                                {
+                                    ret.Data = data;
+                                    ret.Data.Position = 0;
+                                }
+                                else
+                                {
+                                    data.Dispose();
+                                }
+                            }
+                            data = null;
+                        }
+                    }
+                }
+            }
+            catch (WebException ex)
+            {
+                HttpWebResponse response = ex.Response as HttpWebResponse;
+                if (response != null)
+                {
+                    error = response.StatusCode.ToString();
+                }
+            }
+            return ret;
+        }
+
+        public int TokenExpiryMinutes
+        {
+            get { return tokenExpiryMinutes; }
+            set { tokenExpiryMinutes = value; }
+        }
+
+        public string TokenUsername
+        {
+            get { return tokenUsername; }
+            set { tokenUsername = value; }
+        }
+
+        public string TokenPassword
+        {
+            get { return tokenPassword; }
+            set { tokenPassword = value; }
+        }
+
+        public string TokenGenerateURL
+        {
+            get { return tokenGenerateURL; }
+            set { tokenGenerateURL = value; }
+        }
+
+        public string MapServerURL
+        {
+            get { return mapServiceURL; }
+            set { mapServiceURL = value; }
+        }
+
+        private void SetNewToken()
+        {
+            try
+            {
+                using (WebClient client = new WebClient())
+                {
+                    System.Collections.Specialized.NameValueCollection data = new System.Collections.Specialized.NameValueCollection();
+                    data.Add("username", tokenUsername);
+                    data.Add("password", tokenPassword);
+                    data.Add("expiration", TokenExpiryMinutes.ToString());
+                    data.Add("client", "requestip");
+
+                    var result = client.UploadValues(tokenGenerateURL, data);
+
+                    var strResult = System.Text.Encoding.Default.GetString(result);
+
+                    this.token = strResult;
+                }
+
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        string MakeTileImageUrl(GPoint pos, int zoom)
+        {
+            return string.Format(mapServiceURL + "/tile/{0}/{1}/{2}?token={3}", zoom, pos.Y, pos.X, token);
+        }
+
+        static ViaDonauOrthofotoMapProvider()
+        {
+            Instance = new ViaDonauOrthofotoMapProvider();
+        }
+    }
+}

@@ -1,0 +1,102 @@
+namespace GMap.NET.Projections
+{
+    using GMap.NET;
+    using System;
+
+    /// <summary>
+    /// Spherical Mercator on a square grid of 2^zoom tiles of 256 pixels per side, with pixel (0,0)
+    /// at the north-west corner.
+    /// </summary>
+    public class OGCS2000WebProjection : PureProjection
+    {
+        public static readonly OGCS2000WebProjection Instance = new OGCS2000WebProjection();
+        private static readonly double MinLatitude = -85.05112878;
+        private static readonly double MaxLatitude = 85.05112878;
+        private static readonly double MinLongitude = -180;
+        private static readonly double MaxLongitude = 180;
+        private readonly GSize tileSize = new GSize(0x100, 0x100);
+
+        #region PureProjection Members
+
+        public override RectLatLng Bounds
+        {
+            get
+            {
+                return RectLatLng.FromLTRB(MinLongitude, MaxLatitude, MaxLongitude, MinLatitude);
+            }
+        }
+
+        public override GSize TileSize
+        {
+            get
+            {
+                return this.tileSize;
+            }
+        }
+
+        public override double Axis
+        {
+            get
+            {
+                return 6378137.0;
+            }
+        }
+
+        public override double Flattening
+        {
+            get
+            {
+                return 0.003352806849025317;
+            }
+        }
+
+        public override GPoint FromLatLngToPixel(double lat, double lng, int zoom)
+        {
+            GPoint point = GPoint.Empty;
+            lat = GMap.NET.Projections.PureProjection.Clip(lat, MinLatitude, MaxLatitude);
+            lng = GMap.NET.Projections.PureProjection.Clip(lng, MinLongitude, MaxLongitude);
+            double num = (lng + 180.0) / 360.0;
+            double d = Math.Sin((lat * 3.1415926535897931) / 180.0);
+            // 12.566370614359172 is 4π. The result is 0 at the north limit, 0.5 at the equator and
+            // 1 at the south limit.
+            double num2 = 0.5 - (Math.Log((((double)1) + d) / (((double)1) - d)) / 12.566370614359172);
+            GSize tileMatrixSizePixel = this.GetTileMatrixSizePixel(zoom);
+            long width = tileMatrixSizePixel.Width;
+            long height = tileMatrixSizePixel.Height;
+            // Adding 0.5 before truncation rounds to the nearest pixel. At zoom 0, longitude 0
+            // gives 0.5 × 256 + 0.5 = 128.5, so X = 128.
+            point.X = (long)GMap.NET.Projections.PureProjection.Clip((num * width) + 0.5, (double)0, (long)(width - 1));
+            point.Y = (long)GMap.NET.Projections.PureProjection.Clip((num2 * height) + 0.5, (double)0, (long)(height - 1));
+            return point;
+        }
+
+        public override PointLatLng FromPixelToLatLng(long x, long y, int zoom)
+        {
+            PointLatLng lng = PointLatLng.Empty;
+            GSize tileMatrixSizePixel = this.GetTileMatrixSizePixel(zoom);
+            double width = tileMatrixSizePixel.Width;
+            double height = tileMatrixSizePixel.Height;
+            double num3 = (GMap.NET.Projections.PureProjection.Clip((double)x, (double)0, (double)(width - 1)) / width) - 0.5;
+            double num4 = 0.5 - (GMap.NET.Projections.PureProjection.Clip((double)y, (double)0, (double)(height - 1)) / height);
+            // This inverts the Mercator step. The centre row gives num4 = 0, atan(1) = π/4, and
+            // latitude 90 − 90 = 0.
+            lng.Lat = 90.0 - ((360.0 * Math.Atan(Math.Exp(-num4 * 2.0 * 3.1415926535897931))) / 3.1415926535897931);
+            lng.Lng = 360.0 * num3;
+            return lng;
+        }
+
+        public override GSize GetTileMatrixMinXY(int zoom)
+        {
+            return new GSize(0L, 0L);
+        }
+
+        public override GSize GetTileMatrixMaxXY(int zoom)
+        {
+            // There are 2^zoom tiles per side, numbered 0 to 2^zoom − 1, so zoom 0 has a single
+            // tile.
+            long num = 1 << zoom;
+            return new GSize(num - 1L, num - 1L);
+        }
+        #endregion
+    }
+}
