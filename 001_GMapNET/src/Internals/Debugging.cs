@@ -78,6 +78,11 @@ namespace GMap.NET.Internals
             }
         }
 
+        public static void WriteLog( string str, ESeverity level )
+        {
+            WriteLog( str, (int)level );
+        }
+
       /// <summary>
       /// Saves each tile once as PNG next to a world file. Placement is measured in UTM zone 32
       /// from CenterTile and offset by whole tiles, so it fits only near that zone.

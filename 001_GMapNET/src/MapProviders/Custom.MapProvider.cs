@@ -48,15 +48,15 @@ namespace GMap.NET.MapProviders
         public readonly string ServerLetters = "abc";        
 
         /// <summary>
-        /// The Id is generated anew for each instance, so the Guid passed to the constructor is not
-        /// what Id returns.
+        /// The Guid passed to the constructor where there is one, else one generated for this
+        /// instance.
         /// </summary>
         readonly Guid id = Guid.NewGuid();
         public override Guid Id
         {
             get
             {
-                return id;
+                return _customId ?? id;
             }
         }
 

@@ -218,13 +218,21 @@ namespace GMap.NET.MapProviders
         /// title pairs, 1 styles, 2 formats and 3 the CRS of each linked matrix set. An unknown
         /// layer makes First throw InvalidOperationException.
         /// </summary>
-        public string GetItems( string layer, int type )
+        public enum GetItemsType
+        {
+            LAYERS = 0,
+            STYLES = 1,
+            FORMATS = 2,
+            TILEMATRIXSETS = 3
+        }
+
+        public string GetItems( string layer, GetItemsType type )
         {
             if ( String.IsNullOrEmpty(layer) ) {
                 layer = m_CurrentLayer.Identifier;
             }
             string retVal = "";
-            switch( type )
+            switch( (int)type )
             {
                 case 0: // layers
                     foreach ( WmtsLayer layerIt in m_LayerList ) {
@@ -452,8 +460,8 @@ namespace GMap.NET.MapProviders
         /// <summary>
         /// Each null or unmatched request falls back to the first item. The layer is chosen first
         /// because style, format and template are taken from that layer. The requested CRS must
-        /// also be linked to the chosen layer, but the fallback matrix set is not checked against
-        /// that link.
+        /// also be linked to the chosen layer, and the fallback matrix set is the first one the
+        /// layer links to.
         /// </summary>
         private void Initialize( string layer, string style, string format, string system )
         {
@@ -493,7 +501,7 @@ namespace GMap.NET.MapProviders
                 m_CurrentTileMatrixSet = m_TileMatrixSetList.FirstOrDefault( x => (String.Compare( x.SupportedCRS, system, true ) == 0) && m_CurrentLayer.TileMatrixSetLinks.Any( y => ( String.Compare( y, x.Identifier, true ) == 0 ) ) );
             }
             if ( m_CurrentTileMatrixSet == null ) {
-                m_CurrentTileMatrixSet = m_TileMatrixSetList.First();
+                m_CurrentTileMatrixSet = m_TileMatrixSetList.FirstOrDefault( x => m_CurrentLayer.TileMatrixSetLinks.Any( y => ( String.Compare( y, x.Identifier, true ) == 0 ) ) ) ?? m_TileMatrixSetList.First();
             }
 
             // spit some errors

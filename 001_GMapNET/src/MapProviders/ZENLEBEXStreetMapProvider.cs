@@ -11,7 +11,7 @@ namespace GMap.NET.MapProviders
    /// <summary>
    /// ZENLEBEXStreetMap provider
    /// </summary>
-    public class ZENLEBEXStreetMapProvider : ZENLEBEXStreetMapProviderBase
+    public class ZENLEBEXStreetMapProvider : OpenStreetMapProviderBase
     {
         public static readonly ZENLEBEXStreetMapProvider Instance;
         private static readonly string UrlFormat;
