@@ -117,7 +117,8 @@ namespace GMap.Tests
             AppSettings.AddSetting(name, "set");
             Assert.Equal("set", AppSettings.GetSetting(name, "other"));
             AppSettings.AddSetting(name, " ");
-            Assert.Equal("other", AppSettings.GetSetting(name, "other"));
+            Microsoft.Win32.Registry.SetValue(@"HKEY_CURRENT_USER\SOFTWARE\VELVORA Datentechnik\GMap.NET", name, "registry");
+            Assert.Equal("registry", AppSettings.GetSetting(name, "other"));
         }
     }
 }

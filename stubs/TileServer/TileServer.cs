@@ -181,11 +181,11 @@ namespace TileServer
                 string service = "http://" + host + (path.EndsWith("/WMTSCapabilities.xml") ? path.Substring(0, path.Length - 21) : path);
                 Answer(stream, 200, "text/xml", Encoding.UTF8.GetBytes(Capabilities(service)));
             }
-            else if (request == "gettile")
+            else if (request == "gettile" && path.StartsWith("/wmts"))
             {
                 WmtsTile(stream, Get(query, "layer"), Get(query, "tilematrix"), Get(query, "tilecol"), Get(query, "tilerow"), Get(query, "format"));
             }
-            else if (tile >= 0 && segments.Length == tile + 7)
+            else if (tile >= 0 && segments.Length == tile + 7 && path.StartsWith("/wmts"))
             {
                 // template: .../tile/{Layer}/{Style}/{TileMatrixSet}/{TileMatrix}/{TileRow}/{TileCol}.png
                 WmtsTile(stream, segments[tile + 1], segments[tile + 4], Path.GetFileNameWithoutExtension(segments[tile + 6]), segments[tile + 5], path);
@@ -233,6 +233,9 @@ namespace TileServer
         private static void Image(Stream stream, int width, int height, string key, string text, string format)
         {
             bool jpeg = format.Contains("jpeg") || format.EndsWith(".jpg");
+            byte[] body;
+            // libgdiplus draws text on one thread at a time only
+            lock (Layers)
             using (Bitmap bitmap = new Bitmap(width, height))
             using (MemoryStream data = new MemoryStream())
             {
@@ -243,8 +246,9 @@ namespace TileServer
                     g.DrawString(text, font, Brushes.Black, new RectangleF(2, 2, width - 4, 40));
                 }
                 bitmap.Save(data, jpeg ? ImageFormat.Jpeg : ImageFormat.Png);
-                Answer(stream, 200, jpeg ? "image/jpeg" : "image/png", data.ToArray());
+                body = data.ToArray();
             }
+            Answer(stream, 200, jpeg ? "image/jpeg" : "image/png", body);
         }
 
         private static void Answer(Stream stream, int status, string contentType, byte[] body)

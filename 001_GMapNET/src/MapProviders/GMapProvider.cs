@@ -90,18 +90,24 @@ namespace GMap.NET.MapProviders
         #region DbId
         protected int? m_DbId;
 
+        private static readonly object DbIdLock = new object();
+
         /// <summary>
-        /// Identifies the provider's tiles in the cache; computed on first read.
+        /// Identifies the provider's tiles in the cache; computed on first read, by one thread at a
+        /// time.
         /// </summary>
         public int DbId
         {
             get
             {
-                if (!m_DbId.HasValue)
+                lock (DbIdLock)
                 {
-                    m_DbId = GetDbId();
+                    if (!m_DbId.HasValue)
+                    {
+                        m_DbId = GetDbId();
+                    }
+                    return m_DbId.Value;
                 }
-                return m_DbId.Value;
             }
         }
 

@@ -161,7 +161,7 @@ namespace GMap.NET.MapProviders
       /// <summary>
       /// The id comes from the first four bytes of the SHA1 of Hash, taken as an absolute value. It
       /// stays stable across runs as long as the URL parts stay the same. The static cache is
-      /// shared by every instance and is not locked.
+      /// shared by every instance; DbId calls this under one lock.
       /// </summary>
       protected override int GetDbId()
       {
