@@ -101,11 +101,11 @@ namespace VELVORA
                 int nIndex = 0;
                 foreach (GMap.NET.MapProviders.GMapProvider oP in GMap.NET.MapProviders.GMapProviders.List)
                 {
-                    // Skipping WMTSMap means the index written here is not counted in the same way
-                    // as the index SetProvider uses on the full list. Once that entry is passed,
-                    // the two numbers no longer match.
+                    // WMTSMap is not listed, but still counted, so each index written here is the
+                    // one SetProvider takes from the full list.
                     if (oP.Name == "WMTSMap") // Don't deal with WMTS in here
                     {
+                        nIndex++;
                         continue;
                     }
 

@@ -102,10 +102,10 @@ namespace VELVORA
                 // Cancel any earlier request first, so an image finishing from that request cannot
                 // set the flag meant for this one.
                 m_oHelper.Cancel();
-                m_oHelper.RequestImage(dLat, dLong, m_WMTSMapProvider, nZoomLevel, new System.Drawing.Size(nBmpWidth, nBmpHeight));
-                // The flag is cleared only after the request is issued. An ImageLoaded event that
-                // fires in between would be lost and the wait would run until the timeout.
+                // The flag is cleared before the request is issued, so an ImageLoaded event of this
+                // request cannot be lost.
                 m_bValid = false;
+                m_oHelper.RequestImage(dLat, dLong, m_WMTSMapProvider, nZoomLevel, new System.Drawing.Size(nBmpWidth, nBmpHeight));
                 DateTime oStart = DateTime.Now;
                 while (m_bValid == false)
                 {
