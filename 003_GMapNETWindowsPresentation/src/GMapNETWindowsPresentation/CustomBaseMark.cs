@@ -121,8 +121,7 @@ namespace GMapNETWindowsPresentation
         {
             if (marker == null) return;
             OnMarkMouseLeave();
-            // The raise and the lower both depend on IsFocused, so if focus changes between enter
-            // and leave, ZIndex drifts by 10000.
+            // Lowered under the same condition as it was raised on enter.
             if (!this.IsFocused)
             {
                 marker.ZIndex -= 10000;
@@ -136,7 +135,7 @@ namespace GMapNETWindowsPresentation
         {
             if (marker == null) return;
             OnMarkMouseEnter();
-            if (this.IsFocused)
+            if (!this.IsFocused)
             {
                 marker.ZIndex += 10000;
             }
