@@ -53,14 +53,18 @@ namespace GMap.Tests
         public void UrlSettingPointsOpenStreetMapElsewhere()
         {
             AppSettings.AddSetting("OpenStreetMap.Url", Stand.Url + "/osm/{1}/{2}/{3}.png");
+            AppSettings.AddSetting("GoogleSatelliteMap.Url", Stand.Url + "/google/{0}/{1}/{2}/{3}/{4}.png");
             try
             {
                 Assert.NotNull(Fetch(OpenStreetMapProvider.Instance, 5, 6, 4));
                 Assert.True(Stand.Requested("/osm/4/5/6.png"));
+                Assert.NotNull(Fetch(GoogleSatelliteMapProvider.Instance, 5, 6, 4));
+                Assert.True(Stand.Requested("/google/1/de/5/6/4.png"));
             }
             finally
             {
                 AppSettings.AddSetting("OpenStreetMap.Url", "");
+                AppSettings.AddSetting("GoogleSatelliteMap.Url", "");
             }
         }
 

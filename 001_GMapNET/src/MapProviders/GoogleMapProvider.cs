@@ -9,11 +9,20 @@ namespace GMap.NET.MapProviders
         {
             get { return MercatorProjection.Instance; }
         }
+
+        /// <summary>
+        /// Fetches a tile by the setting "&lt;Name&gt;.Url", else by urlFormat: {0} server number,
+        /// {1} language, {2} X, {3} Y and {4} zoom.
+        /// </summary>
+        protected PureImage GetTileImage(string urlFormat, GPoint pos, int zoom)
+        {
+            string url = string.Format(AppSettings.GetSetting(Name + ".Url", urlFormat), GetServerNum(pos, 4), LanguageStr, pos.X, pos.Y, zoom);
+            return GetTileImageUsingHttp(url);
+        }
     }
 
     /// <summary>
-    /// Google's road map. The URL format, setting "GoogleMap.Url", takes {0} server number, {1}
-    /// language, {2} X, {3} Y and {4} zoom.
+    /// Google's road map; setting "GoogleMap.Url".
     /// </summary>
     public class GoogleMapProvider : GoogleMapProviderBase
     {
@@ -39,14 +48,12 @@ namespace GMap.NET.MapProviders
 
         public override PureImage GetTileImage(GPoint pos, int zoom)
         {
-            string url = string.Format(AppSettings.GetSetting(Name + ".Url", UrlFormat), GetServerNum(pos, 4), LanguageStr, pos.X, pos.Y, zoom);
-            return GetTileImageUsingHttp(url);
+            return GetTileImage(UrlFormat, pos, zoom);
         }
     }
 
     /// <summary>
-    /// Google's satellite images. The URL format, setting "GoogleSatelliteMap.Url", takes the
-    /// placeholders of GoogleMapProvider.
+    /// Google's satellite images; setting "GoogleSatelliteMap.Url".
     /// </summary>
     public class GoogleSatelliteMapProvider : GoogleMapProviderBase
     {
@@ -72,8 +79,7 @@ namespace GMap.NET.MapProviders
 
         public override PureImage GetTileImage(GPoint pos, int zoom)
         {
-            string url = string.Format(AppSettings.GetSetting(Name + ".Url", UrlFormat), GetServerNum(pos, 4), LanguageStr, pos.X, pos.Y, zoom);
-            return GetTileImageUsingHttp(url);
+            return GetTileImage(UrlFormat, pos, zoom);
         }
     }
 }
