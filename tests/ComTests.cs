@@ -57,6 +57,17 @@ namespace GMap.Tests
                     Stand.AssertColor(TileServer.TileServer.ColorOf("/oek/standard/12/2177/1435.jpg"), bmp.GetPixel(150, 100));
                 }
                 Assert.True(refreshed > 0);
+
+                // a WMTS service in place of the listed provider
+                Assert.True(map.SetUrl(Stand.NewService(), null));
+                complete.Reset();
+                map.RequestImage(48.2, 16.37, 100, 100);
+                Assert.True(complete.WaitOne(30000));
+                data = null;
+                using (Bitmap bmp = Take(map.GetCurrentImage(&data), data))
+                {
+                    Stand.AssertColor(TileServer.TileServer.ColorOf("12/2234/1420"), bmp.GetPixel(50, 50));
+                }
             }
             finally
             {
