@@ -75,17 +75,20 @@ namespace GMap.Tests
         }
 
         [Fact]
-        public void KvpTilesComeFromTheLayerOfTheQuery()
+        public void EachLayerOfTheQueryIsDrawnOverTheOneBefore()
         {
             string service = Stand.NewService();
             WMTSMapProvider provider = new WMTSMapProvider();
-            Assert.True(provider.SetUrl(service + "?layers=aerial", null));
-            using (VELVORAImageLoader loader = new VELVORAImageLoader())
+            Assert.True(provider.SetUrl(service + "?layers=roads,aerial", null));
+            using (Bitmap bmp = Stand.Picture(Stand.Loader, provider, Centre, Zoom, 256, 100))
             {
-                loader.Init();
-                Stand.Picture(loader, provider, Centre, Zoom, 100, 100).Dispose();
+                // aerial covers the left half of its tiles only
+                Stand.AssertColor(TileServer.TileServer.ColorOf("aerial " + Zoom + "/" + Col + "/" + Row), bmp.GetPixel(60, 50));
+                Stand.AssertColor(TileServer.TileServer.ColorOf(Zoom + "/" + Col + "/" + Row), bmp.GetPixel(200, 50));
             }
-            Assert.True(Stand.Requested(service.Substring(Stand.Url.Length) + "?service=WMTS&request=GetTile&version=1.0.0&layer=aerial&style=default&format=image/png&tilematrixset=aerial3857&tilematrix=10&tilerow=355&tilecol=558"));
+            string path = service.Substring(Stand.Url.Length);
+            Assert.True(Stand.Requested(path + "/tile/roads/default/roads3857/10/355/558.png"));
+            Assert.True(Stand.Requested(path + "?service=WMTS&request=GetTile&version=1.0.0&layer=aerial&style=default&format=image/png&tilematrixset=aerial3857&tilematrix=10&tilerow=355&tilecol=558"));
         }
 
         [Fact]

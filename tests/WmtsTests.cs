@@ -46,14 +46,16 @@ namespace GMap.Tests
             string service = Stand.NewService();
             WMTSMapProvider a = new WMTSMapProvider();
             WMTSMapProvider b = new WMTSMapProvider();
-            a.SetUrl(service, TileServer.TileServer.Capabilities(service));
-            b.SetUrl(service, TileServer.TileServer.Capabilities(service));
+            a.SetUrl(service + "?layers=roads,aerial", TileServer.TileServer.Capabilities(service));
+            b.SetUrl(service + "?layers=roads,aerial", TileServer.TileServer.Capabilities(service));
             int id = a.DbId;
             Assert.Equal(id, b.DbId);
+            Assert.Equal(a.Overlays[1].DbId, b.Overlays[1].DbId);
 
             string other = Stand.NewService();
-            a.SetUrl(other, TileServer.TileServer.Capabilities(other));
-            Assert.NotEqual(id, a.DbId);
+            b.SetUrl(other + "?layers=roads,aerial", TileServer.TileServer.Capabilities(other));
+            Assert.NotEqual(id, b.DbId);
+            Assert.NotEqual(a.Overlays[1].DbId, b.Overlays[1].DbId);
         }
 
         [Fact]

@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
@@ -223,14 +224,16 @@ namespace TileServer
                 return;
             }
             string key = zoom + "/" + col + "/" + row;
-            Image(stream, 256, 256, key, layer + " " + key, format);
+            // aerial is drawn as an overlay: in a colour of its own, on the left half of the tile
+            bool overlay = layer == "aerial";
+            Image(stream, 256, 256, overlay ? layer + " " + key : key, layer + " " + key, format, overlay ? 128 : 256);
         }
 
         /// <summary>
         /// An image of the given size in the colour of key, with text written on it; JPEG where
-        /// format names it, else PNG.
+        /// format names it, else PNG. Right of paintedWidth a PNG is transparent.
         /// </summary>
-        private static void Image(Stream stream, int width, int height, string key, string text, string format)
+        private static void Image(Stream stream, int width, int height, string key, string text, string format, int paintedWidth = int.MaxValue)
         {
             bool jpeg = format.Contains("jpeg") || format.EndsWith(".jpg");
             byte[] body;
@@ -243,6 +246,15 @@ namespace TileServer
                 using (Font font = new Font(FontFamily.GenericSansSerif, 7))
                 {
                     g.Clear(ColorOf(key));
+                    if (paintedWidth < width)
+                    {
+                        g.CompositingMode = CompositingMode.SourceCopy;
+                        using (Brush clear = new SolidBrush(Color.Transparent))
+                        {
+                            g.FillRectangle(clear, paintedWidth, 0, width - paintedWidth, height);
+                        }
+                        g.CompositingMode = CompositingMode.SourceOver;
+                    }
                     g.DrawString(text, font, Brushes.Black, new RectangleF(2, 2, width - 4, 40));
                 }
                 bitmap.Save(data, jpeg ? ImageFormat.Jpeg : ImageFormat.Png);

@@ -59,13 +59,16 @@ namespace GMap.NET.MapProviders
 
         /// <summary>
         /// Clones share the parsed layer and tile matrix set lists by reference, so a later Reset
-        /// or SetUrl on the source also empties the lists the clones see.
+        /// or SetUrl on the source also empties the lists the clones see. A clone takes the
+        /// service URL of its source and is valid, so its Hash comes from its own layer's URL.
         /// </summary>
         private WMTSMapProvider(WMTSMapProvider from)
         {
             // doesn't need to be cloned, as it's only used for initial parsing
             m_LayerList = from.m_LayerList;
             m_TileMatrixSetList = from.m_TileMatrixSetList;
+            m_CurrentUrl = from.m_CurrentUrl;
+            m_Overlays = new GMapProvider[] { };
 
             RefererUrl = "http://www.opengis.net/wmts/1.0";
             Copyright = string.Format("©{0} Brimeto", DateTime.Today.Year);
