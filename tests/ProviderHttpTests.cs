@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.Net;
 using System.Reflection;
 using GMap.NET;
 using GMap.NET.Internals;
@@ -98,26 +97,17 @@ namespace GMap.Tests
         [Fact]
         public void ViaDonauDrawsItsTokenTileOverWorldImagery()
         {
-            IWebProxy proxy = WebRequest.DefaultWebProxy;
-            WebRequest.DefaultWebProxy = GMapProvider.WebProxy;
-            try
-            {
-                PureImage img = Fetch(ViaDonauOrthofotoPlusWorldImageryMapProvider.Instance, 70, 45, 7);
-                Assert.True(Stand.Requested("http://services.arcgisonline.com/arcgis/rest/services/World_Imagery/MapServer/WMTS/tile/1.0.0/World_Imagery/default/default028mm/7/45/70.jpg"));
-                string tile = Stand.Server.Requests.FindLast(r => r.StartsWith("GET http://webgis.viadonau.org/gis/rest/services/WebGIS/WebGIS_Orthofotos/MapServer/tile/7/45/70?token=token"));
-                Assert.NotNull(tile);
-                Stand.AssertColor(TileServer.TileServer.ColorOf(tile.Split(' ')[1].Substring("http://webgis.viadonau.org".Length)), Center(img));
+            PureImage img = Fetch(ViaDonauOrthofotoPlusWorldImageryMapProvider.Instance, 70, 45, 7);
+            Assert.True(Stand.Requested("http://services.arcgisonline.com/arcgis/rest/services/World_Imagery/MapServer/WMTS/tile/1.0.0/World_Imagery/default/default028mm/7/45/70.jpg"));
+            string tile = Stand.Server.Requests.FindLast(r => r.StartsWith("GET http://webgis.viadonau.org/gis/rest/services/WebGIS/WebGIS_Orthofotos/MapServer/tile/7/45/70?token=token"));
+            Assert.NotNull(tile);
+            Stand.AssertColor(TileServer.TileServer.ColorOf(tile.Split(' ')[1].Substring("http://webgis.viadonau.org".Length)), Center(img));
 
-                // an expired token is answered 498, and a new one is fetched
-                Stand.Server.ExpireTokens();
-                int tokens = Stand.Server.Requests.FindAll(r => r.Contains("/generateToken")).Count;
-                Assert.NotNull(Fetch(ViaDonauOrthofotoPlusWorldImageryMapProvider.Instance, 71, 45, 7));
-                Assert.Equal(tokens + 1, Stand.Server.Requests.FindAll(r => r.Contains("/generateToken")).Count);
-            }
-            finally
-            {
-                WebRequest.DefaultWebProxy = proxy;
-            }
+            // an expired token is answered 498, and a new one is fetched
+            Stand.Server.ExpireTokens();
+            int tokens = Stand.Server.Requests.FindAll(r => r.Contains("/generateToken")).Count;
+            Assert.NotNull(Fetch(ViaDonauOrthofotoPlusWorldImageryMapProvider.Instance, 71, 45, 7));
+            Assert.Equal(tokens + 1, Stand.Server.Requests.FindAll(r => r.Contains("/generateToken")).Count);
         }
 
         [Fact]

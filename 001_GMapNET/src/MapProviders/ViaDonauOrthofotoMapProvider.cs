@@ -150,6 +150,8 @@ namespace GMap.NET.MapProviders
             {
                 using (WebClient client = new WebClient())
                 {
+                    if (GMapProvider.WebProxy != null)
+                        client.Proxy = GMapProvider.WebProxy;
                     System.Collections.Specialized.NameValueCollection data = new System.Collections.Specialized.NameValueCollection();
                     data.Add("username", tokenUsername);
                     data.Add("password", tokenPassword);
