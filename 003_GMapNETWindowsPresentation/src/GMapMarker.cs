@@ -7,7 +7,8 @@ namespace GMap.NET.WindowsPresentation
     /// <summary>
     /// A marker of a GMapControl: its Shape is shown at the local point of Position plus Offset.
     /// A cluster marker holds the markers merged into it as Children, and Count counts them all.
-    /// The mouse events of the Shape are raised again with the marker as sender.
+    /// The mouse events of the Shape are raised again with the marker as sender; its left-button
+    /// events also when the Shape has handled them.
     /// </summary>
     public class GMapMarker
     {
@@ -61,8 +62,8 @@ namespace GMap.NET.WindowsPresentation
                     shape.MouseEnter -= OnMouseEnter;
                     shape.MouseLeave -= OnMouseLeave;
                     shape.MouseMove -= OnMouseMove;
-                    shape.MouseLeftButtonDown -= OnMouseLeftButtonDown;
-                    shape.MouseLeftButtonUp -= OnMouseLeftButtonUp;
+                    shape.RemoveHandler(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventHandler(OnMouseLeftButtonDown));
+                    shape.RemoveHandler(UIElement.MouseLeftButtonUpEvent, new MouseButtonEventHandler(OnMouseLeftButtonUp));
                 }
                 UIElement old = shape;
                 shape = value;
@@ -71,8 +72,8 @@ namespace GMap.NET.WindowsPresentation
                     shape.MouseEnter += OnMouseEnter;
                     shape.MouseLeave += OnMouseLeave;
                     shape.MouseMove += OnMouseMove;
-                    shape.MouseLeftButtonDown += OnMouseLeftButtonDown;
-                    shape.MouseLeftButtonUp += OnMouseLeftButtonUp;
+                    shape.AddHandler(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventHandler(OnMouseLeftButtonDown), true);
+                    shape.AddHandler(UIElement.MouseLeftButtonUpEvent, new MouseButtonEventHandler(OnMouseLeftButtonUp), true);
                 }
                 Map?.Replace(old, this);
             }
