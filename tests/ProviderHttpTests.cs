@@ -72,7 +72,7 @@ namespace GMap.Tests
         {
             DorvarixMapCustom1Provider.Instance.CustomMapLayer = "a,b";
             PureImage img = Fetch(DorvarixMapCustom1Provider.Instance, 8, 5, 4);
-            string prefix = "GET http://203.0.113.10:8080/geoserver/ows?LAYERS=a,b&FORMAT=image/png&SERVICE=WMS&VERSION=1.3.0&username=YOUR_USERNAME&password=YOUR_PASSWORD&REQUEST=GetMap&STYLES=raster,raster&CRS=EPSG:4326&BBOX=";
+            string prefix = "GET http://203.0.113.10:8080/geoserver/ows?LAYERS=a,b&FORMAT=image/png&SERVICE=WMS&VERSION=1.3.0&REQUEST=GetMap&STYLES=raster,raster&CRS=EPSG:4326&BBOX=";
             string request = Stand.Server.Requests.FindLast(r => r.StartsWith(prefix));
             Assert.NotNull(request);
             string[] bbox = request.Substring(prefix.Length, request.IndexOf('&', prefix.Length) - prefix.Length).Split(',');
@@ -103,11 +103,15 @@ namespace GMap.Tests
             Assert.NotNull(tile);
             Stand.AssertColor(TileServer.TileServer.ColorOf(tile.Split(' ')[1].Substring("http://webgis.viadonau.org".Length)), Center(img));
 
-            // an expired token is answered 498, and a new one is fetched
+            // an expired token is answered 498, and a new one is fetched; that tile is drawn over the background too
+            Assert.NotNull(Fetch(ViaDonauOrthofotoPlusBasemapATMapProvider.Instance, 72, 45, 7));
             Stand.Server.ExpireTokens();
             int tokens = Stand.Server.Requests.FindAll(r => r.Contains("/generateToken")).Count;
             Assert.NotNull(Fetch(ViaDonauOrthofotoPlusWorldImageryMapProvider.Instance, 71, 45, 7));
             Assert.Equal(tokens + 1, Stand.Server.Requests.FindAll(r => r.Contains("/generateToken")).Count);
+            Assert.True(Stand.Requested("http://services.arcgisonline.com/arcgis/rest/services/World_Imagery/MapServer/WMTS/tile/1.0.0/World_Imagery/default/default028mm/7/45/71.jpg"));
+            Assert.NotNull(Fetch(ViaDonauOrthofotoPlusBasemapATMapProvider.Instance, 73, 45, 7));
+            Assert.Contains(Stand.Server.Requests, r => r.Contains(".wien.gv.at/basemap/bmaporthofoto30cm/normal/google3857/7/45/73.jpeg"));
         }
 
         [Fact]
@@ -122,6 +126,13 @@ namespace GMap.Tests
             int requests = Stand.RequestCount;
             Assert.NotNull(Fetch(OpenStreetMapOfflineProvider.Instance, 9, 4, 5));
             Assert.Equal(requests, Stand.RequestCount);
+
+            // an empty tile file is fetched again and saved over
+            string file = Directory.GetFiles(dir, "*", SearchOption.AllDirectories)[0];
+            File.WriteAllBytes(file, new byte[0]);
+            Assert.NotNull(Fetch(OpenStreetMapOfflineProvider.Instance, 9, 4, 5));
+            Assert.Equal(requests + 1, Stand.RequestCount);
+            Image.FromFile(file).Dispose();
             Directory.Delete(dir, true);
         }
 

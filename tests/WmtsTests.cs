@@ -64,6 +64,7 @@ namespace GMap.Tests
             WMTSMapProvider provider = new WMTSMapProvider();
             string caps = TileServer.TileServer.Capabilities(Stand.Url).Replace("<Format>image/", "<Format>text/");
             Assert.Throws<Exception>(() => provider.SetUrl(Stand.Url, caps));
+            Assert.Empty(provider.Overlays);
             Assert.False(provider.IsValid);
             Assert.Null(provider.GetTileImage(new GPoint(0, 0), 1));
         }

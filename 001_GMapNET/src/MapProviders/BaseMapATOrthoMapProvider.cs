@@ -53,7 +53,11 @@ namespace GMap.NET.MapProviders
 
         private string GetServerName()
         {
-            int p = random.Next(0, 5);
+            int p;
+            lock (random)
+            {
+                p = random.Next(0, 5);
+            }
             return Servers[p];
         }
 

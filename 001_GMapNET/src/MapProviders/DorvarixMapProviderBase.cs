@@ -10,9 +10,10 @@ namespace GMap.NET.MapProviders
    {
       /// <summary>
       /// Same placeholder order as the other WMS providers: {0} layers, {1} styles, {2}-{5} bbox as
-      /// lat,lng of bottom-left then top-right, {6}/{7} tile size.
+      /// lat,lng of bottom-left then top-right, {6}/{7} tile size. The credentials go in the basic
+      /// authentication header only.
       /// </summary>
-      private static readonly string UrlFormat = "http://203.0.113.10:8080/geoserver/ows?LAYERS={0}&FORMAT=image/png&SERVICE=WMS&VERSION=1.3.0&username=YOUR_USERNAME&password=YOUR_PASSWORD&REQUEST=GetMap&STYLES={1}&CRS=EPSG:4326&BBOX={2},{3},{4},{5}&WIDTH={6}&HEIGHT={7}";
+      private static readonly string UrlFormat = "http://203.0.113.10:8080/geoserver/ows?LAYERS={0}&FORMAT=image/png&SERVICE=WMS&VERSION=1.3.0&REQUEST=GetMap&STYLES={1}&CRS=EPSG:4326&BBOX={2},{3},{4},{5}&WIDTH={6}&HEIGHT={7}";
       /// <summary>
       /// Comma-separated layer names of the geoserver, set separately for each singleton. Left
       /// empty, an empty LAYERS parameter is sent.

@@ -11,8 +11,24 @@ namespace GMap.NET.MapProviders
 
       protected OpenStreetMapBoxProvider()
       {
-         this.Id = new System.Guid("32AAE9D2-CB9D-4B45-8BB8-CE180629600D");
-         this.Name = "MapBox";
+      }
+
+      readonly System.Guid id = new System.Guid("32AAE9D2-CB9D-4B45-8BB8-CE180629600D");
+      public override System.Guid Id
+      {
+         get
+         {
+            return id;
+         }
+      }
+
+      readonly string name = "MapBox";
+      public override string Name
+      {
+         get
+         {
+            return name;
+         }
       }
 
       static OpenStreetMapBoxProvider()

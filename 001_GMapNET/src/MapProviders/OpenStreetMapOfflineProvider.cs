@@ -90,8 +90,10 @@ namespace GMap.NET.MapProviders
                   if(tl.X == pos.X || tl.Y == pos.Y || br.X == pos.X || br.Y == pos.Y)
                   {
                      img = GetTileImageUsingHttp(url);
+                     if(img == null) continue;
                      System.Drawing.Image im = System.Drawing.Image.FromStream(img.Data);
                      im.Save(fileName);
+                     im.Dispose();
                      bob++;
                      System.Threading.Thread.Sleep(5);//conserve resources!
                   }
@@ -118,7 +120,11 @@ namespace GMap.NET.MapProviders
             {
                // A zero-length file is treated as missing, so the tile falls through to the online
                // fetch and overwrites it.
-               MemoryStream tile = Stuff.CopyStream(File.OpenRead(tileFile), false);
+               MemoryStream tile;
+               using(FileStream file = File.OpenRead(tileFile))
+               {
+                  tile = Stuff.CopyStream(file, false);
+               }
                if(tile.Length > 0)
                {
                   ret = TileImageProxy.FromStream(tile);
@@ -157,6 +163,7 @@ namespace GMap.NET.MapProviders
                      Directory.CreateDirectory(dir);
                   }
                   im.Save(tileFile);
+                  im.Dispose();
                }
             }
          }

@@ -109,6 +109,7 @@ namespace GMap.NET.MapProviders
                 if (response != null)
                 {
                     error = response.StatusCode.ToString();
+                    response.Close();
                 }
             }
             return ret;

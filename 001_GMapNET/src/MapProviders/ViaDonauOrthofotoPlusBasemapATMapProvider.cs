@@ -68,7 +68,7 @@ namespace GMap.NET.MapProviders
                 error = "";
                 SetNewToken();
                 url = MakeTileImageUrl(pos, zoom);
-                return GetTileImage(url, ref error);
+                return CombineImages(GetTileImage(url, ref error), pos, zoom);
             }
             return null;
         }
@@ -102,6 +102,8 @@ namespace GMap.NET.MapProviders
                 }
             }
 
+            overlayImage.Dispose();
+            imgBackground.Dispose();
             return TileImageProxy.FromArray(imgCombined);
         }
 
@@ -158,6 +160,7 @@ namespace GMap.NET.MapProviders
                 if (response != null)
                 {
                     error = response.StatusCode.ToString();
+                    response.Close();
                 }
             }
             return ret;
@@ -227,7 +230,11 @@ namespace GMap.NET.MapProviders
         private System.Random random = new Random();
         private string GetServerName()
         {
-            int p = random.Next(0, 5);
+            int p;
+            lock (random)
+            {
+                p = random.Next(0, 5);
+            }
             return Servers[p];
         }
 

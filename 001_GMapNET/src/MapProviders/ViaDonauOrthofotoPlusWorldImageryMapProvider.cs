@@ -62,7 +62,7 @@ namespace GMap.NET.MapProviders
                 error = "";
                 SetNewToken();
                 url = MakeTileImageUrl(pos, zoom);
-                return GetTileImage(url, ref error);
+                return CombineImages(GetTileImage(url, ref error), pos, zoom);
             }
             return null;
         }
@@ -96,6 +96,8 @@ namespace GMap.NET.MapProviders
                 }
             }
 
+            overlayImage.Dispose();
+            imgBackground.Dispose();
             return TileImageProxy.FromArray(imgCombined);
         }
 
@@ -146,6 +148,7 @@ namespace GMap.NET.MapProviders
                 if (response != null)
                 {
                     error = response.StatusCode.ToString();
+                    response.Close();
                 }
             }
             return ret;

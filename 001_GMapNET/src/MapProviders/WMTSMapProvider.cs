@@ -97,8 +97,8 @@ namespace GMap.NET.MapProviders
       }
 
       /// <summary>
-      /// The lazy empty array makes IsValid true from the first read of Overlays, even when no
-      /// capabilities were parsed.
+      /// Until capabilities are parsed an empty array is returned and not kept, so IsValid stays
+      /// false.
       /// </summary>
       public override GMapProvider[] Overlays
         {
@@ -108,7 +108,7 @@ namespace GMap.NET.MapProviders
                 {
                     if (m_Overlays == null)
                     {
-                        m_Overlays = new GMapProvider[] { };
+                        return new GMapProvider[] { };
                     }
                 }
 
@@ -408,9 +408,9 @@ namespace GMap.NET.MapProviders
             // dupe data so each reader need not care: treat as if each provider parsed data themself
             for ( int i = 0; i < layers.Length; i++ )
             {
-                // Index 0 reuses this instance, so it is both the entry point and the first
+                // The first layer reuses this instance, so it is both the entry point and the first
                 // overlay. Every other layer gets a clone that shares the parsed lists.
-                WMTSMapProvider provider = i==0 ? this : new WMTSMapProvider( this );
+                WMTSMapProvider provider = providers.Count==0 ? this : new WMTSMapProvider( this );
                 string layer_id = layers[i];
                 // An empty entry, for example from "a,,b", is skipped without creating a provider.
                 // The clone made for it is simply dropped.
@@ -419,9 +419,8 @@ namespace GMap.NET.MapProviders
                     continue;
                 }
                 string style_id = i<styles.Length ? styles[i] : null;
-                // This style check is case-sensitive, while Initialize matches names
-                // case-insensitively.
-                if ( !String.IsNullOrEmpty( style_id ) && !m_LayerList.Any( x => x.Identifier == layer_id && x.Styles.Contains( style_id ) ) ) {
+                // Names are matched case-insensitively, as Initialize matches them.
+                if ( !String.IsNullOrEmpty( style_id ) && !m_LayerList.Any( x => String.Compare( x.Identifier, layer_id, true ) == 0 && x.Styles.Any( y => String.Compare( y, style_id, true ) == 0 ) ) ) {
                     Debugging.WriteLog("Style '"+style_id+"' not found for layer '"+layer_id+"', using default" , Debugging.DBG_WARN);
                     style_id = null;
                 }

@@ -89,8 +89,10 @@ namespace GMap.NET.MapProviders
                         if (nwTile.X == p.X || nwTile.Y == p.Y || seTile.X == p.X || seTile.Y == p.Y)
                         {
                             img = GetTileImageUsingHttp(url);
+                            if (img == null) continue;
                             Image im = Image.FromStream(img.Data);
                             im.Save(path);
+                            im.Dispose();
                             tilesFixed++;
                             // Short pauses between tiles and longer ones between columns keep the
                             // request rate to the tile server down.
@@ -117,7 +119,9 @@ namespace GMap.NET.MapProviders
           string url = MakeTileImageUrl(pos, zoom, string.Empty);
           if (File.Exists(path))
           {
-              MemoryStream memoryStream = Stuff.CopyStream(File.OpenRead(path), false);
+              MemoryStream memoryStream;
+              using (FileStream file = File.OpenRead(path))
+                  memoryStream = Stuff.CopyStream(file, false);
               // An empty cached file yields no image, so the tile is downloaded again and the file
               // is rewritten.
               if (memoryStream.Length > 0)
@@ -147,6 +151,7 @@ namespace GMap.NET.MapProviders
                   if (!System.IO.Directory.Exists(dir))
                       System.IO.Directory.CreateDirectory(dir);
                   i.Save(path);
+                  i.Dispose();
               }
           }
           return image;
