@@ -89,7 +89,7 @@ namespace GMap.NET.WindowsPresentation
             {
                 // A missing file or empty path returns null rather than throwing.
                 if (string.IsNullOrEmpty(filePath) || !File.Exists(filePath)) return img;
-                fs = new FileStream(filePath, System.IO.FileMode.Open);
+                fs = new FileStream(filePath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
                 img = FromStream(fs);
             }
             finally
