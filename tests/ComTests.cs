@@ -36,6 +36,8 @@ namespace GMap.Tests
                 Assert.DoesNotContain("\"WMTSMap\"", providers);
                 int bergfex = GMapProviders.List.IndexOf(BergfexProvider.Instance);
                 Assert.Contains("," + bergfex + ",\"Bergfex\",", providers);
+                int next = GMapProviders.List.IndexOf(WMTSMapProvider.Instance) + 1;
+                Assert.Contains("," + next + ",\"" + GMapProviders.List[next].Name + "\",", providers);
                 Assert.Contains("7,\"Png\",", map.GetImageFormats());
 
                 map.SetProvider(bergfex);
