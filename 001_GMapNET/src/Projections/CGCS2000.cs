@@ -18,8 +18,8 @@ namespace GMap.NET.Projections
         /// This is the top-left origin of the pixel grid. Latitude is clipped to ±85.05112878 but
         /// rows still count from 90, so the first few pixel rows are never produced.
         /// </summary>
-        private static readonly double orignX = -180;
-        private static readonly double orignY = 90;
+        private static readonly double originX = -180;
+        private static readonly double originY = 90;
 
         private GSize tileSize  = new GSize(256, 256);
 
@@ -63,13 +63,13 @@ namespace GMap.NET.Projections
         public override GPoint FromLatLngToPixel(double lat, double lng, int zoom)
         {
             GPoint ret = GPoint.Empty;
-            lat = GMap.NET.Projections.PureProjection.Clip(lat, MinLatitude, MaxLatitude);
-            lng = GMap.NET.Projections.PureProjection.Clip(lng, MinLongitude, MaxLongitude);
+            lat = Clip(lat, MinLatitude, MaxLatitude);
+            lng = Clip(lng, MinLongitude, MaxLongitude);
             double resolution = GetTileMatrixResolution(zoom);
             // At zoom 1 (0.703125 degrees per pixel), longitude 0 gives X = 180 / 0.703125 = 256
             // and latitude 0 gives Y = 90 / 0.703125 = 128.
-            ret.X = (long)System.Math.Floor((lng - orignX) / resolution);
-            ret.Y = (long)System.Math.Floor((orignY - lat) / resolution);
+            ret.X = (long)System.Math.Floor((lng - originX) / resolution);
+            ret.Y = (long)System.Math.Floor((originY - lat) / resolution);
             return ret;
         }
 
@@ -77,8 +77,8 @@ namespace GMap.NET.Projections
         {
             PointLatLng ret = PointLatLng.Empty;
             double resolution = GetTileMatrixResolution(zoom);
-            ret.Lat = orignY - y * (resolution);
-            ret.Lng = (x * resolution + orignX);
+            ret.Lat = originY - y * (resolution);
+            ret.Lng = (x * resolution + originX);
             return ret;
         }
         /// <summary>
@@ -88,30 +88,30 @@ namespace GMap.NET.Projections
         public static double GetTileMatrixResolution(int zoom)
         {
             zoom = zoom - 1;
-            Dictionary<int, double> dica = new Dictionary<int, double>();
-            dica.Add(0, 0.70312500015485437);
-            dica.Add(1, 0.35156250007742718);
-            dica.Add(2, 0.17578125003871359);
-            dica.Add(3, 0.087890625019356797);
-            dica.Add(4, 0.043945312509678398);
-            dica.Add(5, 0.021972656254839199);
-            dica.Add(6, 0.0109863281274196);
-            dica.Add(7, 0.0054931640637098);
-            dica.Add(8, 0.002746582031854995730);
-            dica.Add(9, 0.001373291015927497865);
-            dica.Add(10, 0.00068664549607834126);
-            dica.Add(11, 0.000343322759924169109);
-            dica.Add(12, 0.000171661368078122970);
-            dica.Add(13, 0.0000858306840039061383);
-            dica.Add(14, 0.0000429153420019530692);
-            dica.Add(15, 0.000021457682893727977);
-            dica.Add(16, 0.000010728841446864);
-            dica.Add(17, 0.000005364420723431988);
-            dica.Add(18, 0.000002682210361715994);
-            dica.Add(19, 0.000001341105180858);
+            Dictionary<int, double> resolutions = new Dictionary<int, double>();
+            resolutions.Add(0, 0.70312500015485437);
+            resolutions.Add(1, 0.35156250007742718);
+            resolutions.Add(2, 0.17578125003871359);
+            resolutions.Add(3, 0.087890625019356797);
+            resolutions.Add(4, 0.043945312509678398);
+            resolutions.Add(5, 0.021972656254839199);
+            resolutions.Add(6, 0.0109863281274196);
+            resolutions.Add(7, 0.0054931640637098);
+            resolutions.Add(8, 0.002746582031854995730);
+            resolutions.Add(9, 0.001373291015927497865);
+            resolutions.Add(10, 0.00068664549607834126);
+            resolutions.Add(11, 0.000343322759924169109);
+            resolutions.Add(12, 0.000171661368078122970);
+            resolutions.Add(13, 0.0000858306840039061383);
+            resolutions.Add(14, 0.0000429153420019530692);
+            resolutions.Add(15, 0.000021457682893727977);
+            resolutions.Add(16, 0.000010728841446864);
+            resolutions.Add(17, 0.000005364420723431988);
+            resolutions.Add(18, 0.000002682210361715994);
+            resolutions.Add(19, 0.000001341105180858);
             if (zoom >= 0 && zoom <= 19)
             {
-                return dica[zoom];
+                return resolutions[zoom];
             }
             else
             {

@@ -14,7 +14,7 @@ namespace GMap.NET.Projections
         private static readonly double MaxLatitude = 85.05112878;
         private static readonly double MinLongitude = -180;
         private static readonly double MaxLongitude = 180;
-        private readonly GSize tileSize = new GSize(0x100, 0x100);
+        private readonly GSize tileSize = new GSize(256, 256);
 
         #region PureProjection Members
 
@@ -53,36 +53,35 @@ namespace GMap.NET.Projections
         public override GPoint FromLatLngToPixel(double lat, double lng, int zoom)
         {
             GPoint point = GPoint.Empty;
-            lat = GMap.NET.Projections.PureProjection.Clip(lat, MinLatitude, MaxLatitude);
-            lng = GMap.NET.Projections.PureProjection.Clip(lng, MinLongitude, MaxLongitude);
-            double num = (lng + 180.0) / 360.0;
-            double d = Math.Sin((lat * 3.1415926535897931) / 180.0);
-            // 12.566370614359172 is 4π. The result is 0 at the north limit, 0.5 at the equator and
-            // 1 at the south limit.
-            double num2 = 0.5 - (Math.Log((((double)1) + d) / (((double)1) - d)) / 12.566370614359172);
+            lat = Clip(lat, MinLatitude, MaxLatitude);
+            lng = Clip(lng, MinLongitude, MaxLongitude);
+            double x = (lng + 180.0) / 360.0;
+            double sinLatitude = Math.Sin((lat * Math.PI) / 180.0);
+            // The result is 0 at the north limit, 0.5 at the equator and 1 at the south limit.
+            double y = 0.5 - (Math.Log((1 + sinLatitude) / (1 - sinLatitude)) / (4 * Math.PI));
             GSize tileMatrixSizePixel = this.GetTileMatrixSizePixel(zoom);
             long width = tileMatrixSizePixel.Width;
             long height = tileMatrixSizePixel.Height;
             // Adding 0.5 before truncation rounds to the nearest pixel. At zoom 0, longitude 0
             // gives 0.5 × 256 + 0.5 = 128.5, so X = 128.
-            point.X = (long)GMap.NET.Projections.PureProjection.Clip((num * width) + 0.5, (double)0, (long)(width - 1));
-            point.Y = (long)GMap.NET.Projections.PureProjection.Clip((num2 * height) + 0.5, (double)0, (long)(height - 1));
+            point.X = (long)Clip((x * width) + 0.5, 0, width - 1);
+            point.Y = (long)Clip((y * height) + 0.5, 0, height - 1);
             return point;
         }
 
         public override PointLatLng FromPixelToLatLng(long x, long y, int zoom)
         {
-            PointLatLng lng = PointLatLng.Empty;
+            PointLatLng ret = PointLatLng.Empty;
             GSize tileMatrixSizePixel = this.GetTileMatrixSizePixel(zoom);
             double width = tileMatrixSizePixel.Width;
             double height = tileMatrixSizePixel.Height;
-            double num3 = (GMap.NET.Projections.PureProjection.Clip((double)x, (double)0, (double)(width - 1)) / width) - 0.5;
-            double num4 = 0.5 - (GMap.NET.Projections.PureProjection.Clip((double)y, (double)0, (double)(height - 1)) / height);
-            // This inverts the Mercator step. The centre row gives num4 = 0, atan(1) = π/4, and
+            double relativeX = (Clip(x, 0, width - 1) / width) - 0.5;
+            double relativeY = 0.5 - (Clip(y, 0, height - 1) / height);
+            // This inverts the Mercator step. The centre row gives relativeY = 0, atan(1) = π/4, and
             // latitude 90 − 90 = 0.
-            lng.Lat = 90.0 - ((360.0 * Math.Atan(Math.Exp(-num4 * 2.0 * 3.1415926535897931))) / 3.1415926535897931);
-            lng.Lng = 360.0 * num3;
-            return lng;
+            ret.Lat = 90.0 - ((360.0 * Math.Atan(Math.Exp(-relativeY * 2.0 * Math.PI))) / Math.PI);
+            ret.Lng = 360.0 * relativeX;
+            return ret;
         }
 
         public override GSize GetTileMatrixMinXY(int zoom)
@@ -94,8 +93,8 @@ namespace GMap.NET.Projections
         {
             // There are 2^zoom tiles per side, numbered 0 to 2^zoom − 1, so zoom 0 has a single
             // tile.
-            long num = 1 << zoom;
-            return new GSize(num - 1L, num - 1L);
+            long tiles = 1 << zoom;
+            return new GSize(tiles - 1L, tiles - 1L);
         }
         #endregion
     }
