@@ -16,12 +16,11 @@ namespace GMap.NET
 			string result;
 			try
 			{
-				Dictionary<string, string> data = AppSettings.m_data;
-				lock (data)
+				lock (m_data)
 				{
-					if (AppSettings.m_data.ContainsKey(name))
+					if (m_data.ContainsKey(name))
 					{
-						result = AppSettings.m_data[name];
+						result = m_data[name];
 					}
 					else
 					{
@@ -33,7 +32,7 @@ namespace GMap.NET
 						{
 							text = defval;
 						}
-						AppSettings.m_data.Add(name, text);
+						m_data.Add(name, text);
 						result = text;
 					}
 				}
@@ -50,18 +49,17 @@ namespace GMap.NET
 		{
 			try
 			{
-				Dictionary<string, string> data = AppSettings.m_data;
-				lock (data)
+				lock (m_data)
 				{
-					if (AppSettings.m_data.ContainsKey(name))
+					if (m_data.ContainsKey(name))
 					{
-						AppSettings.m_data.Remove(name);
+						m_data.Remove(name);
 					}
 					// An empty or whitespace value removes the entry, so the next GetSetting reads
 					// the registry again.
 					if (!string.IsNullOrWhiteSpace(value))
 					{
-						AppSettings.m_data.Add(name, value);
+						m_data.Add(name, value);
 					}
 				}
 			}

@@ -28,10 +28,10 @@ namespace GMap.NET.Internals
       internal const int DBG_NOCACHE = 4;
       internal const int DBG_WARN = 1;
 
-      private static readonly object m_lock1 = new object();
-      private static readonly object m_lock2 = new object();
-      private static readonly object m_lock3 = new object();
-      private static readonly object m_lock4 = new object();
+      private static readonly object m_initLock = new object();
+      private static readonly object m_imgLock = new object();
+      private static readonly object m_urlLock = new object();
+      private static readonly object m_msgLock = new object();
 
       private static int? m_flags = null;
       private static string m_url_path = null;
@@ -48,7 +48,7 @@ namespace GMap.NET.Internals
             string p;
             if (GetDebugPath(DBG_URL, out p))
             {
-               lock (m_lock3)
+               lock (m_urlLock)
                {
                   File.AppendAllText(p, url + "\n");
                }
@@ -67,7 +67,7 @@ namespace GMap.NET.Internals
                 if (GetDebugPath(DBG_MESSAGE, out p))
                 {
                     str = DateTime.Now.ToString("HH:mm:ss.fff")+"-"+level.ToString()+": "+str;
-                    lock (m_lock4)
+                    lock (m_msgLock)
                     {
                         File.AppendAllText(p, str + "\n");
                     }
@@ -112,7 +112,7 @@ namespace GMap.NET.Internals
                // either.
                if (image!=null && image.Data!=null && !File.Exists (p + ".png"))
                {
-                  lock (m_lock2)
+                  lock (m_imgLock)
                   {
                      using (var s = new FileStream(p + ".png", FileMode.Create, FileAccess.Write))
                      {
@@ -157,7 +157,7 @@ namespace GMap.NET.Internals
             // loads the flags.
             if (!m_flags.HasValue)
             {
-               lock (m_lock1)
+               lock (m_initLock)
                {
                   Initialize();
                }
@@ -193,11 +193,11 @@ namespace GMap.NET.Internals
          // with a null path. The exception this causes is then swallowed by the caller.
          m_flags = 0;
          // check environment/registry
-         Microsoft.Win32.RegistryKey o1 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey( @"Software\GMap.NET" );
+         Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey( @"Software\GMap.NET" );
          // Only a REG_DWORD value unboxes as int?; values of any other type leave the flags at 0.
-         int? o2 = ( o1 != null ? o1.GetValue( "DebugFlags", 0 ) : null ) as int?;
-         if ( o2 != null ) {
-            m_flags = ( int )o2;
+         int? flags = ( key != null ? key.GetValue( "DebugFlags", 0 ) : null ) as int?;
+         if ( flags != null ) {
+            m_flags = flags;
          }
          if ( m_flags < 0 ) {
             m_flags = 0;
@@ -206,17 +206,17 @@ namespace GMap.NET.Internals
              return;
          }
 
-         string path1 = Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ), "GMap.NET", "Debugging" );
-         Directory.CreateDirectory( path1 );
+         string debugDir = Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ), "GMap.NET", "Debugging" );
+         Directory.CreateDirectory( debugDir );
 
          // create files
-         m_url_path = Path.Combine( path1, "url_log.txt" );
-         m_msg_path = Path.Combine( path1, "Messages" );
+         m_url_path = Path.Combine( debugDir, "url_log.txt" );
+         m_msg_path = Path.Combine( debugDir, "Messages" );
          Directory.CreateDirectory( m_msg_path );
          // The message log is named by the date the flags were loaded, so it does not roll over
          // while the process keeps running.
          m_msg_path = Path.Combine( m_msg_path, DateTime.Now.ToString( "yyyy-MM-dd" )+".log" );
-         m_img_path = Path.Combine( path1, "Images" );
+         m_img_path = Path.Combine( debugDir, "Images" );
          Directory.CreateDirectory( m_img_path );
 
          if ( ( m_flags & DBG_HASHCHECK )  > 0 ) {
@@ -241,39 +241,39 @@ namespace GMap.NET.Internals
             // read all urls
             SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider();
             while ( true ) {
-                string url1 = urlfile.ReadLine();
-                if ( url1 == null ) {
+                string line = urlfile.ReadLine();
+                if ( line == null ) {
                      break;
                 }
 
                 // cleanup URL - see: WMTSMapProvider.Hash
-                string url2 = url1.ToLower().Replace( "http://", "" ).Replace( "https://", "" ).Replace( "&tilematrix={tilematrix}&tilerow={tilerow}&tilecol={tilecol}", "" );
+                string url = line.ToLower().Replace( "http://", "" ).Replace( "https://", "" ).Replace( "&tilematrix={tilematrix}&tilerow={tilerow}&tilecol={tilecol}", "" );
 
                 // new hash?
-                if ( uniqueUrls.Contains( url2 ) ) {
+                if ( uniqueUrls.Contains( url ) ) {
                     continue;
                 }
-                uniqueUrls.Add( url2 );
+                uniqueUrls.Add( url );
 
                  // hash it
-                 int hash2 = Math.Abs( BitConverter.ToInt32( sha1.ComputeHash( Encoding.UTF8.GetBytes( url2 ) ), 0 ) );
+                 int hash = Math.Abs( BitConverter.ToInt32( sha1.ComputeHash( Encoding.UTF8.GetBytes( url ) ), 0 ) );
 
                  // new url for hash?
-                 if ( !uniqueHashes.ContainsKey( hash2 ) ) {
-                    uniqueHashes[ hash2 ] = new HashSet<string>{};
+                 if ( !uniqueHashes.ContainsKey( hash ) ) {
+                    uniqueHashes[ hash ] = new HashSet<string>{};
                  }
-                 uniqueHashes[ hash2 ].Add( url2 );
+                 uniqueHashes[ hash ].Add( url );
             }
             urlfile.Close();
 
             // dump hashes that have more than one url
-            foreach ( KeyValuePair<int, HashSet<string>> item1 in uniqueHashes ) {
-                if ( item1.Value.Count <= 1 ) {
+            foreach ( KeyValuePair<int, HashSet<string>> entry in uniqueHashes ) {
+                if ( entry.Value.Count <= 1 ) {
                     continue;
                 }
-                urlout.WriteLine( item1.Key );
-                foreach ( string url3 in item1.Value ) {
-                    urlout.WriteLine( url3 );
+                urlout.WriteLine( entry.Key );
+                foreach ( string url in entry.Value ) {
+                    urlout.WriteLine( url );
                 }
             }
 
@@ -298,7 +298,7 @@ namespace GMap.NET.Internals
          double eccSquaredCubed = eccSquared * eccSquared * eccSquared;
 
          // Define UTM zone (for UTM32, the Central Meridian is 9 degrees East)
-         double centralMeridian = ((double)32 - 1) * 6 - 180 + 3; // Central Meridian of the UTM zone
+         double centralMeridian = (32 - 1) * 6 - 180 + 3; // Central Meridian of the UTM zone
 
          // Convert latitude and longitude to radians
          double latitudeRadians = latitude * Math.PI / 180.0;
