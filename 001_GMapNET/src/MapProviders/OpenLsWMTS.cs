@@ -215,7 +215,7 @@ namespace GMap.NET.MapProviders
         internal int TileHeight;
         internal int MatrixWidth;
         internal int MatrixHeight;
-        internal double[] TopLeftCorder;
+        internal double[] TopLeftCorner;
 
         /// <summary>
         /// Requires every child element to be present; a missing one throws a
@@ -229,7 +229,7 @@ namespace GMap.NET.MapProviders
             TileHeight = int.Parse(root["TileHeight"].InnerText.Trim(), CultureInfo.InvariantCulture);
             MatrixWidth = int.Parse(root["MatrixWidth"].InnerText.Trim(), CultureInfo.InvariantCulture);
             MatrixHeight = int.Parse(root["MatrixHeight"].InnerText.Trim(), CultureInfo.InvariantCulture);
-            TopLeftCorder = WmtsUtils.ParseDoublePair(root["TopLeftCorner"].InnerText.Trim());
+            TopLeftCorner = WmtsUtils.ParseDoublePair(root["TopLeftCorner"].InnerText.Trim());
         }
 
         internal bool Validate(out string failmsg)

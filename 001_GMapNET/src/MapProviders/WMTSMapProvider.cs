@@ -216,11 +216,6 @@ namespace GMap.NET.MapProviders
             return url;
         }
 
-        /// <summary>
-        /// Returns a comma-separated list with a trailing comma. Type 0 gives identifier and quoted
-        /// title pairs, 1 styles, 2 formats and 3 the CRS of each linked matrix set. An unknown
-        /// layer makes First throw InvalidOperationException.
-        /// </summary>
         public enum GetItemsType
         {
             LAYERS = 0,
@@ -229,6 +224,11 @@ namespace GMap.NET.MapProviders
             TILEMATRIXSETS = 3
         }
 
+        /// <summary>
+        /// Returns a comma-separated list with a trailing comma. Type 0 gives identifier and quoted
+        /// title pairs, 1 styles, 2 formats and 3 the CRS of each linked matrix set. An unknown
+        /// layer makes First throw InvalidOperationException.
+        /// </summary>
         public string GetItems( string layer, GetItemsType type )
         {
             if ( String.IsNullOrEmpty(layer) ) {
@@ -393,15 +393,16 @@ namespace GMap.NET.MapProviders
             //
             // first extract the optional layers and styles
             List<WMTSMapProvider> providers = new List<WMTSMapProvider>();
-            WmtsParameters query1 = new WmtsParameters( query );
+            WmtsParameters queryParams = new WmtsParameters( query );
             string _layers;
-            if ( !query1.GetValue( "layers", out _layers ) ) {
+            if ( !queryParams.GetValue( "layers", out _layers ) ) {
                 // default to first layer
                 _layers = m_LayerList.First().Identifier;
             }
             string _styles;
-            query1.GetValue( "styles", out _styles );
-            // When the query has no "styles" key, _styles may be null here and Split would throw.
+            queryParams.GetValue( "styles", out _styles );
+            // Without a "styles" key GetValue gives an empty string, so each layer takes its
+            // default style.
             string[] layers = _layers.Split( ',' );
             string[] styles = _styles.Split( ',' );
 
