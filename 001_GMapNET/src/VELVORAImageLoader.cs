@@ -144,7 +144,7 @@ namespace GMap.NET
 			int maxZoomLevel = (oProvider.IsValid ? (oProvider.MaxZoom.HasValue ? oProvider.MaxZoom.Value : 24) : 0);
 			for (int zoom = minZoomLevel; zoom <= maxZoomLevel; ++zoom)
 			{
-				double dResolution = oProvider.Projection.GetGroundResolution((int)zoom, dLat);
+				double dResolution = oProvider.Projection.GetGroundResolution(zoom, dLat);
 				dictZoomLevels.Add(zoom, dResolution);
 			}
 			return dictZoomLevels;

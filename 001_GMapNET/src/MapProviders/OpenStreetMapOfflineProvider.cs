@@ -1,5 +1,3 @@
-using System;
-
 namespace GMap.NET.MapProviders
 {
    using System;
@@ -66,7 +64,7 @@ namespace GMap.NET.MapProviders
          PureImage img = null;
          PointLatLng topRight = new PointLatLng(39.48708297709820, -83.96850392855740);
          PointLatLng bottomLeft = new PointLatLng(36.51846694327760, -75.64087196227810);
-         long bob = 0;
+         long tilesFixed = 0;
          // Zoom runs from 6 through 13 inclusive; tile indices roughly double per level, so the
          // edge count grows with zoom.
          for(int zoom = 6; zoom < 14; zoom++)
@@ -94,7 +92,7 @@ namespace GMap.NET.MapProviders
                      System.Drawing.Image im = System.Drawing.Image.FromStream(img.Data);
                      im.Save(fileName);
                      im.Dispose();
-                     bob++;
+                     tilesFixed++;
                      System.Threading.Thread.Sleep(5);//conserve resources!
                   }
                   
@@ -103,7 +101,7 @@ namespace GMap.NET.MapProviders
             }
          }
 
-         System.Windows.Forms.MessageBox.Show("Fixed " + bob + " tiles!");
+         System.Windows.Forms.MessageBox.Show("Fixed " + tilesFixed + " tiles!");
       }
 
       static readonly string UrlFormat = "http://{0}.tile.openstreetmap.org/{1}/{2}/{3}.png";

@@ -131,7 +131,7 @@ namespace GMap.NET.MapProviders
                   // The stream is kept as the tile's data and rewound so later readers start at
                   // byte zero.
                   image.Data = memoryStream;
-                  (image.Data).Position = 0;
+                  image.Data.Position = 0;
               }
               else
                   memoryStream.Dispose();
