@@ -111,15 +111,12 @@ namespace VELVORA
                 {
                     if (nTimeout > 0)
                     {
-         
-				        // Example: a timeout of 5000 gives up on the first check after 5 s, so the
-				        // real wait can run up to about 200 ms longer.
-				        if ((DateTime.Now - oStart).TotalMilliseconds > nTimeout)
-         
-				        {
+                        // Example: a timeout of 5000 gives up on the first check after 5 s, so the
+                        // real wait can run up to about 200 ms longer.
+                        if ((DateTime.Now - oStart).TotalMilliseconds > nTimeout)
+                        {
                             return 0;
                         }
-         
                     }
 
                     System.Threading.Thread.Sleep(200);
@@ -230,8 +227,7 @@ namespace VELVORA
                 byte[] arr = memoryStream.ToArray();
                 nRetval = arr.Length;
                 *(IntPtr*)pData = Marshal.AllocHGlobal(nRetval);
-                IntPtr tMP = *(IntPtr*)pData;
-                Marshal.Copy(arr, 0, tMP, nRetval);
+                Marshal.Copy(arr, 0, *(IntPtr*)pData, nRetval);
             }
             catch
             {
@@ -239,8 +235,8 @@ namespace VELVORA
                 // failure before the allocation would free whatever pointer the caller left there.
                 if (*(IntPtr*)pData != IntPtr.Zero)
                 {
-                    Marshal.FreeHGlobal((IntPtr)(*(IntPtr*)pData));
-                    *(IntPtr*)pData = (IntPtr)0;
+                    Marshal.FreeHGlobal(*(IntPtr*)pData);
+                    *(IntPtr*)pData = IntPtr.Zero;
                 }
                 nRetval = 0;
             }
