@@ -153,16 +153,10 @@ namespace GMap.NET.WindowsPresentation
             GPoint p1 = sourceMark.Map.FromLatLngToLocal(sourceMark.Position);
             GPoint p2 = sourceMark.Map.FromLatLngToLocal(targetmarker.Position);
 
-            // Widened to long so squaring the differences cannot overflow int.
-            long x = p1.X;
-            long y = p1.Y;
-            long x1 = p2.X;
-            long y1 = p2.Y;
+            long dx = p2.X - p1.X;
+            long dy = p2.Y - p1.Y;
 
-            x = x1 - x;
-            y = y1 - y;
-
-            return Math.Sqrt(x * x + y * y);//像素距离
+            return Math.Sqrt(dx * dx + dy * dy);//像素距离
         }
     }
 }
