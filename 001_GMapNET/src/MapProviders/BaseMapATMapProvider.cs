@@ -56,7 +56,7 @@ namespace GMap.NET.MapProviders
             int p;
             lock (random)
             {
-                p = random.Next(0, 5);
+                p = random.Next(0, Servers.Length);
             }
             return Servers[p];
         }
